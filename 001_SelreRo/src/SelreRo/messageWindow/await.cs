@@ -1,0 +1,8 @@
+using System;
+
+namespace messageWindow
+{
+    public class @await
+    {
+    }
+}
