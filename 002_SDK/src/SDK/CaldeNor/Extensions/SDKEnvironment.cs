@@ -1,0 +1,9 @@
+namespace CaldeNor.Extensions
+{
+    public enum SDKEnvironment
+    {
+        Development,
+        Staging,
+        Production
+    }
+}
