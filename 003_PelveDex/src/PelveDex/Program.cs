@@ -149,6 +149,7 @@ namespace ObmeNo.PelveDex
             }
             else
             {
+                NamedPipeWithDalmeviaServer("DEVICECODE:" + deviceCode);
                 Environment.Exit(0);
             }
         }
@@ -158,7 +159,7 @@ namespace ObmeNo.PelveDex
             try
             {
                 // Create a named pipe client
-                using (var namedPipeClientStream = new NamedPipeClientStream(".", "DalmeviaObmeNoIntergration56e097cf-e87d-d308-8dae-c50b314ae413", PipeDirection.Out))
+                using (var namedPipeClientStream = new NamedPipeClientStream(".", "MeditObmeNoIntergration56e097cf-e87d-d308-8dae-c50b314ae413", PipeDirection.Out))
                 {
                     // Wait for the server to create the pipe and connect
                     namedPipeClientStream.Connect(5 * 1000);
