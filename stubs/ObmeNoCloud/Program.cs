@@ -30,14 +30,15 @@ string Jwt(long exp)
 IResult IssueTokens()
 {
     var validTo = DateTime.UtcNow.AddSeconds(expiresIn);
-    var accessToken = Jwt(new DateTimeOffset(validTo).ToUnixTimeSeconds());
+    var exp = new DateTimeOffset(validTo).ToUnixTimeSeconds();
+    var accessToken = Jwt(exp);
     var refreshToken = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
     accessTokens[accessToken] = validTo;
     refreshTokens[refreshToken] = true;
-    return Results.Json(new { AccessToken = accessToken, IdToken = Jwt(new DateTimeOffset(validTo).ToUnixTimeSeconds()), RefreshToken = refreshToken, ExpiresIn = expiresIn });
+    return Results.Json(new { AccessToken = accessToken, IdToken = Jwt(exp), RefreshToken = refreshToken, ExpiresIn = expiresIn });
 }
 
-app.MapGet("/auth/device/user-code", (HttpRequest request, string? clientId, string? deviceId) =>
+app.MapGet("/auth/device/user-code", (HttpRequest request, string? clientId) =>
 {
     if (string.IsNullOrEmpty(request.Headers["x-api-key"]) || string.IsNullOrEmpty(clientId))
     {
@@ -114,6 +115,6 @@ app.MapGet("/print-job/status", (string? platformId) =>
 
 app.Run();
 
-record DeviceCodeRequest(string? deviceCode, string? deviceId, string? clientId);
+record DeviceCodeRequest(string? deviceCode);
 
-record RefreshRequest(string? RefreshToken, string? ClientId, string? ClientSecret);
+record RefreshRequest(string? RefreshToken);
