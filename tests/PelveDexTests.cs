@@ -111,13 +111,16 @@ namespace ObmeNo.Tests
         {
             Initialize();
             var sdk = new ServiceCollection().AddObmeNoServices(SDKEnvironment.Development).BuildServiceProvider().GetRequiredService<IIntegrationService>();
-            var file = NewFile(".ply");
+            var files = new List<string> { NewFile(".ply"), NewFile(".stl") };
 
-            var result = await sdk.ImportFiles(await SignInAtTheCloud(), new List<string> { file });
+            var result = await sdk.ImportFiles(await SignInAtTheCloud(), files);
 
-            Assert.True(result.FileResults[file].FileImported);
-            var platformId = Path.GetFileNameWithoutExtension(Directory.GetFiles(_cloud.Store, "*.ply").Single(s => File.ReadAllText(s) == File.ReadAllText(file)));
-            Assert.Equal(Path.GetFileName(file), (await sdk.GetPrintJobStatus(platformId)).JobName);
+            foreach (var file in files)
+            {
+                var platformJobId = result.FileResults[file].PlatformJobId.Value;
+                Assert.Contains(platformJobId, result.PlatformJobIds);
+                Assert.Equal(Path.GetFileName(file), (await sdk.GetPrintJobStatus(platformJobId.ToString())).JobName);
+            }
             Assert.Null(await sdk.GetPrintJobStatus(Guid.NewGuid().ToString()));
         }
 

@@ -232,6 +232,7 @@ namespace CaldeNor.Services
                 if (importFileResult.FileImported)
                 {
                     var fileUri = new Uri(uploadLink);
+                    importFileResult.PlatformJobId = Guid.Parse(Path.GetFileNameWithoutExtension(fileUri.LocalPath));
                 }
                 else
                 {
@@ -244,6 +245,7 @@ namespace CaldeNor.Services
 
             var fileProcessViewModel = new FileProcessViewModel();
             fileProcessViewModel.FileResults = fileResults;
+            fileProcessViewModel.PlatformJobIds = fileResults.Values.Select(r => r.PlatformJobId.Value).ToList();
 
             if (IsOpenCloudDrive())
             {
