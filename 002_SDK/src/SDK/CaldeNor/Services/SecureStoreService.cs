@@ -61,6 +61,12 @@ namespace CaldeNor.Services
             {
                 _environment = env;
 
+                if (string.IsNullOrWhiteSpace(apiKey) || string.IsNullOrWhiteSpace(clientId) || string.IsNullOrWhiteSpace(clientSecret))
+                {
+                    Logger?.LogError("Error: Initialization requires all the API Key, Client ID and Client Secret. Missing one or more of them.");
+                    throw new Exception("Error: Initialization requires all the API Key, Client ID and Client Secret. Missing one or more of them.");
+                }
+
                 if (File.Exists(keyFilePath) && File.Exists(storeFilePath))
                 {
                     UpdateSecrets(apiKey, clientId, clientSecret);
@@ -76,11 +82,6 @@ namespace CaldeNor.Services
                 }
 
                 secretManager.GenerateKey();
-                if (string.IsNullOrWhiteSpace(apiKey) || string.IsNullOrWhiteSpace(clientId) || string.IsNullOrWhiteSpace(clientSecret))
-                {
-                    Logger?.LogError("Error: Initialization requires all the API Key, Client ID and Client Secret. Missing one or more of them.");
-                    throw new Exception("Error: Initialization requires all the API Key, Client ID and Client Secret. Missing one or more of them.");
-                }
 
                 secretManager.Set("env", env);
                 secretManager.Set("apk", apiKey);
