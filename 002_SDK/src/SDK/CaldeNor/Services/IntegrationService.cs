@@ -247,7 +247,7 @@ namespace CaldeNor.Services
             fileProcessViewModel.FileResults = fileResults;
             fileProcessViewModel.PlatformJobIds = fileResults.Values.Select(r => r.PlatformJobId.Value).ToList();
 
-            if (IsOpenCloudDrive())
+            if (launchRayWareCloud && IsOpenCloudDrive())
             {
                 _OpenBrowser(_apiUrlOptions.Value.CloudDriveBaseURL);
             }
@@ -320,7 +320,7 @@ namespace CaldeNor.Services
                 }
             }
 
-            if (IsOpenCloudDrive())
+            if (launchDesignServices && IsOpenCloudDrive())
             {
                 _OpenBrowser(_apiUrlOptions.Value.CloudDriveBaseURL);
             }
