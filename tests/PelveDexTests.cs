@@ -3,6 +3,7 @@ using System.Text;
 using CaldeNor.Extensions;
 using CaldeNor.Interfaces;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static ObmeNo.Tests.PelveDexRunner;
@@ -24,11 +25,16 @@ namespace ObmeNo.Tests
         }
 
         [Fact]
-        public void InitializeWithoutTheClientSecretFailsOnAFreshStore()
+        public void InitializeWithoutTheClientSecretFailsAndKeepsTheStoredCredentials()
         {
             FreshStore();
-
             Assert.Equal(139, Run("initialize -k key -c client"));
+
+            Initialize();
+            var store = Directory.GetFiles(StoreFolder, "*.bin").Single();
+            var stored = File.ReadAllBytes(store);
+            Assert.Equal(139, Run("initialize -k \"\" -c \"\" -s \"\""));
+            Assert.Equal(stored, File.ReadAllBytes(store));
         }
 
         [Fact]
@@ -122,6 +128,20 @@ namespace ObmeNo.Tests
                 Assert.Equal(Path.GetFileName(file), (await sdk.GetPrintJobStatus(platformJobId.ToString())).JobName);
             }
             Assert.Null(await sdk.GetPrintJobStatus(Guid.NewGuid().ToString()));
+
+            // A caller that asks for no browser gets none, even where the Cloud Drive would open (which fails under Mono).
+            using var command = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\ObmeNo\RaywareCloud\Command");
+            command.DeleteValue("DontOpenCLD");
+            try
+            {
+                Assert.NotNull(await sdk.ImportFiles(files, launchRayWareCloud: false));
+                Assert.True(await sdk.UploadAndCreateDraftTreatment(files, launchDesignServices: false));
+            }
+            finally
+            {
+                command.SetValue("DontOpenCLD", "1");
+                command.Flush();
+            }
         }
 
         // A caller of the SDK that signed the user in by itself: the stand-in's device-code sign-in, over HTTP.
