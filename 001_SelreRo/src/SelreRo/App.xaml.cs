@@ -808,6 +808,10 @@ namespace messageWindow
                     }
                 }
             }
+            if (string.IsNullOrEmpty(fileParameter))
+            {
+                return false;
+            }
             CommonResource.parameter = "uploadfiles  -f " + fileParameter;
             CommonResource.source = "medit";
             return true;
