@@ -60,7 +60,7 @@ namespace messageWindow
                 argsString = string.Join("|", args);
                 CommonResource.source = "exocad";
             }
-            RecordTheSouce();
+            RecordTheSource();
             bool flag = false;
             if (CommonResource.source.Equals("medit"))
             {
@@ -89,8 +89,8 @@ namespace messageWindow
                 if (isTokenValid)
                 {
                     ShowWindow(5, GetMw());
-                    var isSendTreament = await Task.Run(() => SendTreatment()).ConfigureAwait(continueOnCapturedContext: true);
-                    if (isSendTreament)
+                    var isSendTreatment = await Task.Run(() => SendTreatment()).ConfigureAwait(continueOnCapturedContext: true);
+                    if (isSendTreatment)
                     {
                         ShowWindow(6, GetMw());
                     }
@@ -243,7 +243,7 @@ namespace messageWindow
                 myKey.SetValue("DontOpencld", "1");
             }
         }
-        private void RecordTheSouce()
+        private void RecordTheSource()
         {
             try
             {
@@ -280,8 +280,8 @@ namespace messageWindow
             else if (message.Equals("isUserLoggedIn:0"))
             {
                 ShowWindow(5, GetMw());
-                var isSendTreament = await Task.Run(() => SendTreatment()).ConfigureAwait(continueOnCapturedContext: true);
-                if (isSendTreament)
+                var isSendTreatment = await Task.Run(() => SendTreatment()).ConfigureAwait(continueOnCapturedContext: true);
+                if (isSendTreatment)
                 {
                     ShowWindow(6, GetMw());
                 }
@@ -500,9 +500,9 @@ namespace messageWindow
         private static string GetInitialKey()
         {
             
-            string enentType = JObject.Parse(File.ReadAllText(CommonResource.appSetting))["Environment"]?.ToString();
+            string environmentType = JObject.Parse(File.ReadAllText(CommonResource.appSetting))["Environment"]?.ToString();
             string initialKey = "";
-            if (enentType.Equals("Production"))//生产
+            if (environmentType.Equals("Production"))//生产
             {
                 if (CommonResource.source.Equals("medit"))
                 {
@@ -517,7 +517,7 @@ namespace messageWindow
                     initialKey = CommonResource.INITIAL_KEY_PRODUCTION_SHING3D;
                 }
             }
-            if (enentType.Equals("Staging"))//临时
+            if (environmentType.Equals("Staging"))//临时
             {
                 if (CommonResource.source.Equals("medit"))
                 {
@@ -532,7 +532,7 @@ namespace messageWindow
                     initialKey = CommonResource.INITIAL_KEY_STAGING_SHING3D;
                 }
             }
-            if (enentType.Equals("Development"))//开发
+            if (environmentType.Equals("Development"))//开发
             {
                 if (CommonResource.source.Equals("medit"))
                 {

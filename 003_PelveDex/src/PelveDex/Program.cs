@@ -16,7 +16,7 @@ namespace ObmeNo.PelveDex
         private const string _companyName = "ObmeNo";
         private static string deviceCode = string.Empty;
         private static bool isUserLoggedIn = false;
-        private static bool isUploadSeccessful = false;
+        private static bool isUploadSuccessful = false;
 
         private static async Task Main(string[] args)
         {
@@ -214,9 +214,9 @@ namespace ObmeNo.PelveDex
         {
             var commandAttribute = (VerbAttribute)Attribute.GetCustomAttribute(typeof(UploadFilesOptions), typeof(VerbAttribute))!;
 
-            isUploadSeccessful = await obmenoApiService.UploadFiles(options.Files.ToList());
+            isUploadSuccessful = await obmenoApiService.UploadFiles(options.Files.ToList());
 
-            if (isUploadSeccessful == false)
+            if (isUploadSuccessful == false)
             {
                 Log.Error("Failed to upload files to cloud!");
                 Environment.Exit(140);
@@ -232,8 +232,8 @@ namespace ObmeNo.PelveDex
         {
             var commandAttribute = (VerbAttribute)Attribute.GetCustomAttribute(typeof(CreateTreatmentOptions), typeof(VerbAttribute))!;
 
-            isUploadSeccessful = await obmenoApiService.CreateDraftTreatment(options);
-            if (isUploadSeccessful == true)
+            isUploadSuccessful = await obmenoApiService.CreateDraftTreatment(options);
+            if (isUploadSuccessful == true)
             {
                 Log.Information($"Draft treatment created successfuly");
             }

@@ -21,11 +21,11 @@ namespace CaldeNor.Services
     {
         private ILogger _logger;
 
-        private IOptions<ApiUrlOptions> _apiUlrOptions;
+        private IOptions<ApiUrlOptions> _apiUrlOptions;
 
-        internal APIService(IOptions<ApiUrlOptions> apiUlrOptions, ILogger? logger = null)
+        internal APIService(IOptions<ApiUrlOptions> apiUrlOptions, ILogger? logger = null)
         {
-            _apiUlrOptions = apiUlrOptions;
+            _apiUrlOptions = apiUrlOptions;
             _logger = logger;
         }
 
@@ -53,7 +53,7 @@ namespace CaldeNor.Services
                                                     .ToDictionary(prop => prop.Name, prop => (string)prop.GetValue(deviceCodeInputModel));
 
 
-                string requestUri = QueryHelpers.AddQueryString($"{_apiUlrOptions.Value.APIBaseURL}auth/device/user-code", requestPayload);
+                string requestUri = QueryHelpers.AddQueryString($"{_apiUrlOptions.Value.APIBaseURL}auth/device/user-code", requestPayload);
 
                 using (var httpClient = await CreateHttpClient())
                 {
@@ -134,7 +134,7 @@ namespace CaldeNor.Services
                 }
 
                 // 4. Build request URL
-                string requestUrl = _apiUlrOptions.Value.APIBaseURL.TrimEnd('/') + "/auth/device/code";
+                string requestUrl = _apiUrlOptions.Value.APIBaseURL.TrimEnd('/') + "/auth/device/code";
 
                 // 5. Send POST request
                 var httpResponse = await httpClient.PostAsync(requestUrl, httpContent);
@@ -223,7 +223,7 @@ namespace CaldeNor.Services
                     return result;
                 }
 
-                string requestUrl = _apiUlrOptions.Value.APIBaseURL.TrimEnd('/') + "/auth/refresh";
+                string requestUrl = _apiUrlOptions.Value.APIBaseURL.TrimEnd('/') + "/auth/refresh";
 
                 var httpResponse = await httpClient.PostAsync(requestUrl, httpContent);
 
@@ -272,7 +272,7 @@ namespace CaldeNor.Services
 
                 using (var httpClient = await CreateHttpClient(true))
                 {
-                    string requestUri = $"{_apiUlrOptions.Value.APIBaseURL}file/upload";
+                    string requestUri = $"{_apiUrlOptions.Value.APIBaseURL}file/upload";
 
                     using (HttpResponseMessage httpResponse = await httpClient.PostAsync(requestUri, httpContent))
                     {
@@ -370,7 +370,7 @@ namespace CaldeNor.Services
 
                 using (var httpClient = await CreateHttpClient(true))
                 {
-                    string requestUri = $"{_apiUlrOptions.Value.APIBaseURL}file/process";
+                    string requestUri = $"{_apiUrlOptions.Value.APIBaseURL}file/process";
 
                     using (HttpResponseMessage httpResponse = await httpClient.PostAsync(requestUri, httpContent))
                     {
@@ -404,7 +404,7 @@ namespace CaldeNor.Services
             PrintJobStatusViewModel printJobStatus = null;
             try
             {
-                string requestUri = QueryHelpers.AddQueryString(_apiUlrOptions.Value.APIBaseURL + "print-job/status", "platformId", platformJobId);
+                string requestUri = QueryHelpers.AddQueryString(_apiUrlOptions.Value.APIBaseURL + "print-job/status", "platformId", platformJobId);
 
                 var httpResponse = await (await CreateHttpClient()).GetAsync(requestUri);
                 string responseContent = await httpResponse.Content.ReadAsStringAsync();
