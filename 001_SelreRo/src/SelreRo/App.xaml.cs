@@ -555,8 +555,7 @@ namespace messageWindow
             try
             {
                 string applicationDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                string appRelativePath = CommonResource.desktopSDKAPP;
-                string appPath = Path.Combine(applicationDirectory, appRelativePath);
+                string appPath = Path.Combine(applicationDirectory, CommonResource.desktopSDKAPP);
                 using (Process testProcess = new Process())
                 {
                     testProcess.StartInfo = new ProcessStartInfo
@@ -565,7 +564,7 @@ namespace messageWindow
                         UseShellExecute = false,
                         WindowStyle = ProcessWindowStyle.Hidden,
                         CreateNoWindow = true,
-                        Arguments = CommonResource.parameter.ToString()
+                        Arguments = CommonResource.parameter
 
                     };
                     testProcess.Start();
@@ -590,8 +589,7 @@ namespace messageWindow
             try
             {
                 string applicationDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                string appRelativePath = CommonResource.desktopSDKAPP;
-                string appPath = Path.Combine(applicationDirectory, appRelativePath);
+                string appPath = Path.Combine(applicationDirectory, CommonResource.desktopSDKAPP);
                 String arguments = "getusertoken";
                 using (Process testProcess = new Process())
                 {
@@ -625,17 +623,15 @@ namespace messageWindow
             try
             {
                 string applicationDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                string appRelativePath = CommonResource.desktopSDKAPP;
-                string appPath = Path.Combine(applicationDirectory, appRelativePath);
+                string appPath = Path.Combine(applicationDirectory, CommonResource.desktopSDKAPP);
                 string initialKey = GetInitialKey();
-                String arguments = initialKey;
                 using (Process testProcess = new Process())
                 {
                     testProcess.StartInfo.FileName = appPath;
                     testProcess.StartInfo.UseShellExecute = false;
                     testProcess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                     testProcess.StartInfo.CreateNoWindow = true;
-                    testProcess.StartInfo.Arguments = arguments;
+                    testProcess.StartInfo.Arguments = initialKey;
                     testProcess.Start();
                     testProcess.WaitForExit();
                     if (testProcess.ExitCode != 0)
@@ -656,8 +652,7 @@ namespace messageWindow
             try
             {
                 string applicationDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                string appRelativePath = CommonResource.desktopSDKAPP;
-                string appPath = Path.Combine(applicationDirectory, appRelativePath);
+                string appPath = Path.Combine(applicationDirectory, CommonResource.desktopSDKAPP);
                 String arguments = "authenticate";
                 using (Process testProcess = new Process())
                 {
@@ -687,8 +682,7 @@ namespace messageWindow
             try
             {
                 string applicationDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                string appRelativePath = CommonResource.desktopSDKAPP;
-                string appPath = Path.Combine(applicationDirectory, appRelativePath);
+                string appPath = Path.Combine(applicationDirectory, CommonResource.desktopSDKAPP);
                 String arguments = "istokenvalid";
                 using (Process testProcess = new Process())
                 {
@@ -719,7 +713,7 @@ namespace messageWindow
             string[] files = argsString.Split('|');
             for (int i = 0; i < files.Count(); i++)
             {
-                string file = files[i].ToString();
+                string file = files[i];
                 if (File.Exists(file) && !fileParameter.Contains(file))
                 {
                     var extension = Path.GetExtension(file).ToLower();
@@ -792,13 +786,13 @@ namespace messageWindow
             string[] args = argsString.Split(',');
             for (int i = 0; i < args.Count(); i++)
             {
-                string argsc = args[i].ToString();
+                string argsc = args[i];
                 if (argsc.Contains("files:"))
                 {
                     var paths = argsc.Split('?');
                     for (int j = 0; j < paths.Length; j++)
                     {
-                        var file = paths[j].ToString(); ;
+                        var file = paths[j];
                         string[] formats = { ".stl", ".obj", ".ply", ".jpg", ".png", ".pdf", ".spr", ".mp4" };
                         string extension = Path.GetExtension(file).ToLower();
                         if (File.Exists(file) && formats.Any(e => e == extension))
