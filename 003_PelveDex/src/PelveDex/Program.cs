@@ -27,7 +27,7 @@ namespace ObmeNo.PelveDex
 
 
             bool parsed = Enum.TryParse(configuration.GetValue<string>("Environment"), out SDKEnvironment environment);
-            Log.Error($"Enviroment is:{environment.ToString()}");
+            Log.Error($"Enviroment is:{environment}");
             environment = parsed ? environment : SDKEnvironment.Production;
 
             string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), _companyName, Assembly.GetExecutingAssembly().GetName().Name);
@@ -178,7 +178,6 @@ namespace ObmeNo.PelveDex
 
         static async Task RunGetUserToken(ObmeNoAPIService? obmenoApiService)
         {
-            var commandAttribute = (VerbAttribute)Attribute.GetCustomAttribute(typeof(GetUserTokenOptions), typeof(VerbAttribute))!;
             isUserLoggedIn = await obmenoApiService.GetUserToken();
 
             int statusCode = 0;
@@ -198,7 +197,6 @@ namespace ObmeNo.PelveDex
 
         static async Task RunRefreshToken(ObmeNoAPIService? obmenoApiService)
         {
-            var commandAttribute = (VerbAttribute)Attribute.GetCustomAttribute(typeof(RefreshTokenOptions), typeof(VerbAttribute))!;
             if (await obmenoApiService.RefreshUserToken() == false)
             {
                 Log.Error("Failed to refresh user access token!");
@@ -212,8 +210,6 @@ namespace ObmeNo.PelveDex
 
         static async Task RunUploadFiles(ObmeNoAPIService? obmenoApiService, UploadFilesOptions options)
         {
-            var commandAttribute = (VerbAttribute)Attribute.GetCustomAttribute(typeof(UploadFilesOptions), typeof(VerbAttribute))!;
-
             isUploadSuccessful = await obmenoApiService.UploadFiles(options.Files.ToList());
 
             if (isUploadSuccessful == false)
@@ -230,8 +226,6 @@ namespace ObmeNo.PelveDex
 
         static async Task RunCreateTreatment(ObmeNoAPIService? obmenoApiService, CreateTreatmentOptions options)
         {
-            var commandAttribute = (VerbAttribute)Attribute.GetCustomAttribute(typeof(CreateTreatmentOptions), typeof(VerbAttribute))!;
-
             isUploadSuccessful = await obmenoApiService.CreateDraftTreatment(options);
             if (isUploadSuccessful == true)
             {
